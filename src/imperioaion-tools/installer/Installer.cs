@@ -1328,11 +1328,11 @@ class Installer {
     static int RemoveTree(
             string path, string root, string self, Action<string> schedule) {
         string target = Path.GetFullPath(path);
-        string boundary = Path.GetFullPath(root).TrimEnd('\\');
+        string boundary = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
         // The boundary check must happen before ACL changes or deletion. A
         // malformed enumeration result outside the product folder must never be
         // made writable and modified simply because control returned here.
-        Need(target.StartsWith(boundary + "\\", StringComparison.OrdinalIgnoreCase),
+        Need(target.StartsWith(boundary + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase),
             "Remoção fora da instalação recusada.");
         Plain(target);
         int removed = 0;
@@ -1695,7 +1695,8 @@ class Installer {
 
     static bool BlocksUninstall(string root, string self, string path) {
         return path != null && path.StartsWith(
-            root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) &&
+            root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
+            StringComparison.OrdinalIgnoreCase) &&
             !string.Equals(path, self, StringComparison.OrdinalIgnoreCase);
     }
 
