@@ -87,15 +87,19 @@ public class InstallerTests {
             (previous == null ? "null" : "\"" + previous + "\"") + ",\"accepted_at\":\"x\"}";
     }
 
+    static byte[] Zip(string path, params string[] entries) {
+        using (ZipArchive archive = ZipFile.Open(path, ZipArchiveMode.Create))
+            for (int i = 0; i < entries.Length; i += 2)
+                using (StreamWriter w = new StreamWriter(archive.CreateEntry(entries[i]).Open()))
+                    w.Write(entries[i + 1]);
+        return File.ReadAllBytes(path);
+    }
+
     // Cria um ZIP com as entradas (nome, conteúdo) e extrai para <dir>/out
     // conforme os registros; devolve a pasta extraída.
     static string Extract(string refusal, string[] entries, params object[] files) {
         string dir = Dir(), zip = Path.Combine(dir, "r.zip"), target = Path.Combine(dir, "out");
-        using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
-            for (int i = 0; i < entries.Length; i += 2)
-                using (StreamWriter w = new StreamWriter(archive.CreateEntry(entries[i]).Open()))
-                    w.Write(entries[i + 1]);
-        byte[] raw = File.ReadAllBytes(zip);
+        byte[] raw = Zip(zip, entries);
         Dictionary<string, object> m = M(files);
         m["archive"] = D("name", "r.zip", "size", (long)raw.Length, "sha256", Sha(raw),
             "prefix", "imperio/");
@@ -320,10 +324,7 @@ public class InstallerTests {
 
     [Fact]
     public void PreflightRefusals() {
-        string zip = Path.Combine(Dir(), "r.zip");
-        using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
-            using (StreamWriter w = new StreamWriter(archive.CreateEntry("imperio/a").Open())) w.Write("a");
-        byte[] raw = File.ReadAllBytes(zip);
+        byte[] raw = Zip(Path.Combine(Dir(), "r.zip"), "imperio/a", "a");
         int end = raw.Length - 22;
         Preflight("Índice ZIP ausente.", new byte[100]);
         byte[] disk = (byte[])raw.Clone();
