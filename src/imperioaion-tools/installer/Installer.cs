@@ -162,7 +162,7 @@ class Installer {
     }
 
     static void JsonValue(string s, ref int i, int depth) {
-        Need(depth <= 12, "JSON excede profundidade.");
+        Need(depth <= Json.RecursionLimit, "JSON excede profundidade.");
         White(s, ref i);
         Need(i < s.Length, "JSON incompleto.");
         char c = s[i];
