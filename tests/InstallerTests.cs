@@ -117,14 +117,14 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job1VerifyRefusesSelfMadeMetadata() {
+    public void VerifyRefusesSelfMadeMetadata() {
         string dir = Dir();
         string meta = Write(dir, "meta.json", Forged), zip = Write(dir, "r.zip", "zip");
         Assert.Contains("RECUSADO · Assinatura do instalador recusada.", Run(2, "--verify", zip, meta));
     }
 
     [Fact]
-    public void Job2TestInstallRefusesSelfMadeMetadataAndInstallsNothing() {
+    public void TestInstallRefusesSelfMadeMetadataAndInstallsNothing() {
         string root = Dir(true), meta = Write(Dir(), "meta.json", Forged);
         Assert.Contains("Assinatura do instalador recusada.",
             Run(2, "--test-install", Write(Dir(), "r.zip", "zip"), meta, root));
@@ -133,7 +133,7 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job2ExtractLeavesExactlyTheListedFiles() {
+    public void ExtractLeavesExactlyTheListedFiles() {
         string target = Extract(null,
             new[] { "imperio/imperioaion.exe", "hud", "imperio/lib/a.txt", "dados" },
             F("imperioaion.exe", "hud"), F("lib/a.txt", "dados"));
@@ -145,7 +145,7 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job3TestRollbackRefusesWithoutPreviousVersion() {
+    public void TestRollbackRefusesWithoutPreviousVersion() {
         string root = Dir(true);
         Write(root, "installed.json", Installed(null));
         Assert.Contains("Campo de texto inválido: previous", Run(2, "--test-rollback", root));
@@ -156,7 +156,7 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job4TestInspectInstalledReportsMissingAndCorrupted() {
+    public void TestInspectInstalledReportsMissingAndCorrupted() {
         string root = Dir(true);
         Assert.Contains("\"status\":\"missing\"",
             Run(0, "--test-inspect-installed", Path.Combine(root, "absent")));
@@ -168,14 +168,14 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job5TestLauncherInfoRefusesDuplicatedProperty() {
+    public void TestLauncherInfoRefusesDuplicatedProperty() {
         string root = Dir(true);
         Write(root, "installed.json", Installed(null).Replace("{", "{\"version\":\"0.8.2\","));
         Assert.Contains("Propriedade JSON duplicada.", Run(2, "--test-launcher-info", root));
     }
 
     [Fact]
-    public void Job7TestUninstallRemovesMarkedFolderOnly() {
+    public void TestUninstallRemovesMarkedFolderOnly() {
         string root = Dir(true), other = Dir();
         Write(root, "versions/0.8.1/a.txt", "a");
         Write(other, "versions/0.8.1/a.txt", "a");
@@ -187,7 +187,7 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job9TestUninstallProcessBlocksProgramsInsideTheRoot() {
+    public void TestUninstallProcessBlocksProgramsInsideTheRoot() {
         string root = Dir(), self = Path.Combine(root, "maintenance", "imperio-install.exe");
         Assert.Equal("BLOCK", Run(0, "--test-uninstall-process", root, self,
             Path.Combine(root, "versions", "0.8.1", "imperioaion.exe")).Trim());
@@ -196,7 +196,7 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job10TestRegistrationPrintsTheEntry() {
+    public void TestRegistrationPrintsTheEntry() {
         string root = Dir();
         Dictionary<string, object> entry = new JavaScriptSerializer()
             .Deserialize<Dictionary<string, object>>(Run(0, "--test-registration", root, "0.8.130"));
@@ -207,14 +207,14 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job6CityRecoveryPathRefusals() {
+    public void CityRecoveryPathRefusals() {
         Refused("Use um arquivo JSON local com caminho absoluto.", "CityRecoveryPath", "ordens.json");
         Refused("Caminho de recuperação inválido.", "CityRecoveryPath", @"C:\a\..\ordens.json");
         Refused("Caminho de recuperação inválido.", "CityRecoveryPath", @"C:\a|b\ordens.json");
     }
 
     [Fact]
-    public void Job8RemoveTreeSchedulesTheRunningUninstaller() {
+    public void RemoveTreeSchedulesTheRunningUninstaller() {
         string root = Dir(), maintenance = Path.Combine(root, "maintenance");
         string self = Write(root, "maintenance/imperio-install.exe", "exe");
         Write(root, "maintenance/imperio-install.exe.config", "cfg");
@@ -230,7 +230,7 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job8CanDeferRemovalOnlyForInUseErrors() {
+    public void CanDeferRemovalOnlyForInUseErrors() {
         foreach (int code in new[] { 5, 32, 33, 2 })
             Assert.Equal(code != 2, Call("CanDeferRemoval",
                 new IOException("x", unchecked((int)0x80070000) | code)));
@@ -238,7 +238,7 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job8DriverBelongsToInstall() {
+    public void DriverBelongsToInstall() {
         string root = @"C:\Program Files\ImperioAION";
         string driver = root + @"\versions\0.8.1\_internal\vendor\windivert\WinDivert64.sys";
         Assert.Equal(true, Call("DriverBelongsToInstall", driver, root, 1u));
@@ -251,7 +251,7 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job8TotalUninstallerLocationAllowed() {
+    public void TotalUninstallerLocationAllowed() {
         string local = Dir();
         foreach (string folder in new[] { "ImperioAION", "imperiobdo-atualizador" })
             Assert.Equal(false, Call("TotalUninstallerLocationAllowed",
@@ -261,7 +261,7 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job11GameWatchPreference() {
+    public void GameWatchPreference() {
         string valid = "{\"start_windows\":false,\"start_menu\":true,\"open_with_aion2\":true}";
         Assert.Equal(true, Call("GameWatchPreference", Encoding.UTF8.GetBytes(valid)));
         Assert.Equal(false, Call("GameWatchPreference",
@@ -271,7 +271,7 @@ public class InstallerTests {
     }
 
     [Fact]
-    public void Job12GameWatchPolicyOpensOncePerGameStart() {
+    public void GameWatchPolicyOpensOncePerGameStart() {
         object policy = Activator.CreateInstance(T.GetNestedType("GameWatchPolicy", BindingFlags.NonPublic));
         MethodInfo observe = policy.GetType().GetMethod("Observe");
         Func<bool?, double, object> at = (present, seconds) =>
